@@ -278,7 +278,7 @@ namespace LorvoVex
             var title = new Label { Text = "PeltaVel for AutoCAD", Font = new System.Drawing.Font("Segoe UI", 16, System.Drawing.FontStyle.Bold),
                                     ForeColor = System.Drawing.Color.FromArgb(18, 48, 79), AutoSize = true, Location = new System.Drawing.Point(20, 16) };
             var intro = new Label { Text = "Adds a PeltaVel tab to AutoCAD's ribbon: MSMA 2 drainage and OSD, MSIG sewer, SPAN water " +
-                                           "reticulation, RC slab & beam and EC2 column design from the drawing you have open. Designs run on " +
+                                           "reticulation, RC slab && beam and EC2 column design from the drawing you have open. Designs run on " +
                                            "www.peltavel.app; sign in with your PeltaVel email and password.",
                                     Location = new System.Drawing.Point(22, 56), Size = new System.Drawing.Size(476, 66) };
             status = new Label { Location = new System.Drawing.Point(22, 128), Size = new System.Drawing.Size(476, 130) };
