@@ -296,10 +296,10 @@ namespace LorvoVex
             AcceptButton = install;
 
             Controls.AddRange(new Control[] { title, intro, status, install, remove, help });
-            Refresh_();
+            RefreshStatus();
         }
 
-        private void Refresh_()
+        private void RefreshStatus()
         {
             var found = Program.FindAutoCAD();
             var points = new System.Collections.Generic.List<string>();
@@ -336,11 +336,11 @@ namespace LorvoVex
             install.Enabled = remove.Enabled = false;
             string error = doInstall ? Program.Install() : Program.Uninstall();
             Cursor = Cursors.Default;
-            // Only Install is re-enabled here; Refresh_ decides Uninstall from the new state.
+            // Only Install is re-enabled here; RefreshStatus decides Uninstall from the new state.
             install.Enabled = true;
             // Refreshed before the message box, so the status already shows the result when the
             // user reads it.
-            Refresh_();
+            RefreshStatus();
             if (error != null)
                 MessageBox.Show(this, error, "PeltaVel for AutoCAD", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             else
