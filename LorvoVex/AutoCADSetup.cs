@@ -79,8 +79,7 @@ namespace LorvoVex
             // /quiet without /uninstall installs without any UI and returns 0 or 2.
             if (quiet)
             {
-                string err = Install();
-                return err == null ? 0 : 2;
+                return Install() == null ? 0 : 2;
             }
             // The form reports its own errors, so the windowed run always exits with 0.
             Application.Run(new SetupForm());
@@ -266,7 +265,7 @@ namespace LorvoVex
 
         public SetupForm()
         {
-            Text = "PeltaVel for AutoCAD " + Program.Version;
+            Text = Program.AppName + " " + Program.Version;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; MinimizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
@@ -275,7 +274,7 @@ namespace LorvoVex
             // A missing or unreadable icon just leaves the default one.
             try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
-            var title = new Label { Text = "PeltaVel for AutoCAD", Font = new System.Drawing.Font("Segoe UI", 16, System.Drawing.FontStyle.Bold),
+            var title = new Label { Text = Program.AppName, Font = new System.Drawing.Font("Segoe UI", 16, System.Drawing.FontStyle.Bold),
                                     ForeColor = System.Drawing.Color.FromArgb(18, 48, 79), AutoSize = true, Location = new System.Drawing.Point(20, 16) };
             var intro = new Label { Text = "Adds a PeltaVel tab to AutoCAD's ribbon: MSMA 2 drainage and OSD, MSIG sewer, SPAN water " +
                                            "reticulation, RC slab && beam and EC2 column design from the drawing you have open. Designs run on " +
@@ -302,9 +301,9 @@ namespace LorvoVex
         private void RefreshStatus()
         {
             var found = Program.FindAutoCAD();
-            var points = new System.Collections.Generic.List<string>();
-            var supported = new System.Collections.Generic.List<string>();
-            var unsupported = new System.Collections.Generic.List<string>();
+            var points = new List<string>();
+            var supported = new List<string>();
+            var unsupported = new List<string>();
             foreach (KeyValuePair<string, int> kv in found)
                 if (kv.Value >= 2021 && kv.Value <= 2024) supported.Add(kv.Key);
                 else unsupported.Add(kv.Key);
@@ -342,12 +341,12 @@ namespace LorvoVex
             // user reads it.
             RefreshStatus();
             if (error != null)
-                MessageBox.Show(this, error, "PeltaVel for AutoCAD", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(this, error, Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             else
                 MessageBox.Show(this, doInstall
                     ? "Done. Start AutoCAD: the PeltaVel tab is on the ribbon (or type PELTAVEL)."
                     : "Removed. It disappears from AutoCAD the next time AutoCAD starts.",
-                    "PeltaVel for AutoCAD", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
     }
 }
